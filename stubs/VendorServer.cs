@@ -18,7 +18,6 @@ namespace Stubs
         private readonly HttpListener listener = new HttpListener();
         // Each key's current {"proxy", "province"}.
         private readonly Dictionary<string, JObject> current = new Dictionary<string, JObject>();
-        private readonly Random random = new Random();
 
         public VendorServer(int port)
         {
@@ -79,7 +78,7 @@ namespace Stubs
             context.Response.Close();
         }
 
-        /// <summary>Gives the key a proxy from the province, or from any, other than the one it holds where the pool allows.</summary>
+        /// <summary>Gives the key the first proxy of the province, or of any, other than the one it holds where the pool allows.</summary>
         private JObject Assign(string key, string provinceId)
         {
             JObject k = FindKey(key);
@@ -91,7 +90,7 @@ namespace Stubs
             List<JObject> others = pool.Where(p => held == null || (string)p["proxy"] != (string)held["proxy"]).ToList();
             if (others.Count > 0) pool = others;
             if (pool.Count == 0) return Message("No proxy available in this province");
-            return current[key] = pool[random.Next(pool.Count)];
+            return current[key] = pool[0];
         }
 
         private JObject Detail(string key)
