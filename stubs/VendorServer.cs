@@ -53,7 +53,6 @@ namespace Stubs
             HttpListenerRequest request = context.Request;
             string key = request.QueryString["proxy_key"] ?? "";
             JToken body;
-            context.Response.StatusCode = 200;
             switch (request.HttpMethod + " " + request.Url.AbsolutePath)
             {
                 case "GET /api/client/provinces":
@@ -87,10 +86,9 @@ namespace Stubs
             List<JObject> pool = data["provinces"].Where(p => provinceId == null || (string)p["id"] == provinceId)
                 .SelectMany(p => p["proxies"].Select(x => new JObject { ["proxy"] = x, ["province"] = p["name"] })).ToList();
             current.TryGetValue(key, out JObject held);
-            List<JObject> others = pool.Where(p => held == null || (string)p["proxy"] != (string)held["proxy"]).ToList();
-            if (others.Count > 0) pool = others;
-            if (pool.Count == 0) return Message("No proxy available in this province");
-            return current[key] = pool[0];
+            JObject next = pool.FirstOrDefault(p => held == null || (string)p["proxy"] != (string)held["proxy"]) ?? pool.FirstOrDefault();
+            if (next == null) return Message("No proxy available in this province");
+            return current[key] = next;
         }
 
         private JObject Detail(string key)
