@@ -446,11 +446,12 @@ namespace ProxyHost
             if (chkSetSystemProxy.Checked)
             {
                 // A known address and port are required. Unticking here raises this handler again
-                // with Checked false, which calls DisableSystemProxy.
+                // with Checked false, which leaves a proxy this form did not set as it is.
                 if (!string.IsNullOrEmpty(currentIp) && currentPort > 0) SetSystemProxy(currentIp, currentPort);
                 else { setStatus("Get proxy IP first!", true); chkSetSystemProxy.Checked = false; }
             }
-            else DisableSystemProxy();
+            // Same rule as on close: only a proxy this form set is turned off.
+            else if (isProxySet) DisableSystemProxy();
         }
 
         private void SetSystemProxy(string ip, int port)

@@ -181,9 +181,12 @@ namespace ProxyHost.Tests
             WithForm(form =>
             {
                 CheckBox option = Get<CheckBox>(form, "chkSetSystemProxy");
+                using (RegistryKey key = Registry.CurrentUser.OpenSubKey(InternetSettings, true)) key.SetValue("ProxyEnable", 1);
                 option.Checked = true;
                 Assert.Equal("Get proxy IP first!", Status(form));
                 Assert.False(option.Checked);
+                // A proxy set elsewhere stays on, as this form did not set it.
+                Assert.Equal(1, InternetSetting("ProxyEnable"));
 
                 Get<TextBox>(form, "txtKey").Text = "KEY-ACTIVE";
                 Get<TextBox>(form, "txtExclude").Text = "localhost";
