@@ -338,18 +338,19 @@ namespace ProxyHost
                             {
                                 txtProxyInfo.Text = currentProxy;
                                 txtProvince.Text = currentProvince;
-                            }));
 
-                            // The system proxy follows each new address while the box is ticked.
-                            if (chkSetSystemProxy.Checked) SetSystemProxy(currentIp, currentPort);
-                            if (chkAutoChange.Checked)
-                            {
-                                // The countdown restarts only after a successful fetch and takes
-                                // the current box value, so edits apply from the next cycle.
-                                timeAutoChange = (int)numAutoTime.Value;
-                                timeToReset = timeAutoChange;
-                                isAutoChange = true;
-                            }
+                                // The system proxy follows each new address while the box is ticked.
+                                if (chkSetSystemProxy.Checked) SetSystemProxy(currentIp, currentPort);
+                                if (chkAutoChange.Checked)
+                                {
+                                    // The countdown restarts only after a successful fetch and takes
+                                    // the current box value, so edits apply from the next cycle. On
+                                    // the UI thread, so the timer never sees a half-written count.
+                                    timeAutoChange = (int)numAutoTime.Value;
+                                    timeToReset = timeAutoChange;
+                                    isAutoChange = true;
+                                }
+                            }));
                         }
                         else
                         {
