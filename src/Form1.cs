@@ -242,8 +242,9 @@ namespace ProxyHost
                         if (cboLocation.Items.Count > 0) cboLocation.SelectedIndex = 0;
                     }));
                 }
+                else setStatus("Timeout!", true);
             }
-            catch (Exception ex) { Console.WriteLine("Load locations error: " + ex.Message); }
+            catch (Exception ex) { setStatus("Load locations error: " + ex.Message, true); }
         }
 
         private void OnTimedEvent(object sender, EventArgs e)
