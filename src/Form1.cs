@@ -186,14 +186,14 @@ namespace ProxyHost
 
         private void btnSaveBaseUrl_Click(object sender, EventArgs e)
         {
-            string curl = txtBaseUrl.Text.Trim();
+            string baseUrl = txtBaseUrl.Text.Trim();
             // Endpoints are appended as "api/...", so the base URL must end with "/". The saved
             // file always holds the slashed form.
-            if (!curl.EndsWith("/")) curl += "/";
-            NestProxyConfig.BaseUrl = curl;
-            txtBaseUrl.Text = curl;
-            File.WriteAllText("baseurl.txt", curl);
-            setStatus("Base URL updated: " + curl, false);
+            if (!baseUrl.EndsWith("/")) baseUrl += "/";
+            NestProxyConfig.BaseUrl = baseUrl;
+            txtBaseUrl.Text = baseUrl;
+            File.WriteAllText("baseurl.txt", baseUrl);
+            setStatus("Base URL updated: " + baseUrl, false);
         }
 
         private void btnSave_Click(object sender, EventArgs e)
