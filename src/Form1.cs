@@ -175,7 +175,7 @@ namespace ProxyHost
             // Runs after the base URL is read from baseurl.txt, so the province list comes from
             // the saved server. It runs on a worker thread so the form shows without waiting for
             // the request.
-            Thread t2 = new Thread(LoadLocations); t2.Start();
+            new Thread(LoadLocations).Start();
         }
 
         private void Form1_FormClosing(object sender, FormClosingEventArgs e)
