@@ -387,7 +387,7 @@ namespace ProxyHost
                         txtProxyInfo.Text = ""; txtProvince.Text = "";
                         currentProxy = ""; currentIp = ""; currentPort = 0;
                         isAutoChange = false;
-                        Invoke(new Func<string>(() => lblTimeout.Text = "Timeout: -"));
+                        lblTimeout.Text = "Timeout: -";
                         // Same rule as on close: only a proxy this form set is turned off.
                         if (isProxySet) DisableSystemProxy();
                     }
