@@ -292,6 +292,8 @@ namespace ProxyHost.Tests
             server.Stop();
             WithForm(form =>
             {
+                // The province list load at start finds no server either, and its status comes first.
+                Pump(() => Status(form) == "Timeout!");
                 Get<TextBox>(form, "txtKey").Text = "KEY-ACTIVE";
                 Assert.Equal("Request server timeout!", ChangeIp(form));
                 Assert.Equal("Timeout!", Press(form, "btnGetCurrentIp"));
